@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
@@ -54,7 +55,7 @@ internal static class OnlineUpdater
             UpdateManifest manifest = DownloadManifest(manifestUrl);
             if (manifest == null || manifest.files == null) return false;
 
-            string currentLauncher = Process.GetCurrentProcess().MainModule.FileName;
+            string currentLauncher = Assembly.GetExecutingAssembly().Location;
             List<string> labels = new List<string>();
             if (NeedsUpdate(Path.Combine(portableDir, "NDC_Update.pkg"), manifest.files.update)) labels.Add("NDC本体");
             if (NeedsUpdate(Path.Combine(portableDir, "NDC_Required.pkg"), manifest.files.required)) labels.Add("必須ライブラリ");
@@ -161,7 +162,7 @@ internal static class OnlineUpdater
                 catch (ArgumentException) { }
             }
 
-            string source = Process.GetCurrentProcess().MainModule.FileName;
+            string source = Assembly.GetExecutingAssembly().Location;
             string backup = targetPath + ".bak";
             if (File.Exists(backup)) File.Delete(backup);
             if (File.Exists(targetPath)) File.Move(targetPath, backup);

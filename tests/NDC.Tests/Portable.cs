@@ -52,7 +52,7 @@ internal sealed class Portable : IDisposable
         string dir;
         if (!Made.TryGetValue(label, out dir))
         {
-            dir = Path.Combine(Path.GetTempPath(), "ndc-packages-" + Path.GetRandomFileName());
+            dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "packages-" + label);
             Run("bash", Path.Combine(Root, "stubs", "make-packages.sh"), dir, label);
             Made[label] = dir;
         }

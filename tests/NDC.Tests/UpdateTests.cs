@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class UpdateTests
@@ -27,6 +28,8 @@ public class UpdateTests
         using (Portable p = new Portable(Portable.Packages("1"), "NDC_Required.pkg", "NDC_Update.pkg"))
         {
             string served = p.Folder("served", Portable.Packages("1"), "NDC_Required.pkg", "NDC_Update.pkg", "BDC_Module.pkg");
+            // The served launcher is the running one: no update box comes before the chooser.
+            File.Copy(Path.Combine(p.Dir, "NDC.exe"), Path.Combine(served, "NDC.exe"));
             p.Serve(served);
             p.Start();
             p.Choose(true);
@@ -62,6 +65,24 @@ public class UpdateTests
             Assert.Contains("SHA-256", log);
             Assert.Contains("選択したツールの追加データが更新サーバーにありません。", log);
             Assert.DoesNotContain("BDC_TOOL_MODE=bdc", p.Lines);
+        }
+    }
+
+    [Fact]
+    public void ServedLauncherReplacesNdcExeAndRestartsWithoutAskingAgain()
+    {
+        using (Portable p = new Portable(Portable.Packages("1"), "NDC_Required.pkg", "NDC_Update.pkg"))
+        {
+            string served = p.Folder("served", Portable.Packages("1"), "NDC_Required.pkg", "NDC_Update.pkg");
+            byte[] launcher = File.ReadAllBytes(Path.Combine(p.Dir, "NDC.exe")).Concat(new byte[] { 1, 2, 3 }).ToArray();
+            File.WriteAllBytes(Path.Combine(served, "NDC.exe"), launcher);
+            p.Serve(served);
+            p.Start();
+            p.Press("NDCアップデート", "Yes");
+            Assert.True(p.Launcher.WaitForExit(60000));
+            p.Choose(false);
+            Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(p.Dir, "NDC.exe")));
+            Assert.Single(p.ServerLog.ToString().Split('\n').Where(line => line.Contains("GET /manifest.json")));
         }
     }
 }
