@@ -19,7 +19,7 @@ internal sealed class Portable : IDisposable
     public readonly string Temp = Path.Combine(Path.GetTempPath(), "ndc-test-" + Path.GetRandomFileName());
     public readonly string Dir;
     public readonly string Data;
-    public readonly StringBuilder Output = new StringBuilder();
+    private readonly StringBuilder _output = new StringBuilder();
     public readonly StringBuilder ServerLog = new StringBuilder();
     public Process Launcher;
 
@@ -28,6 +28,7 @@ internal sealed class Portable : IDisposable
         Dir = Folder("portable", packages, names);
         Data = Path.Combine(Temp, "data");
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NDC.exe"), Path.Combine(Dir, "NDC.exe"));
+        // Nothing listens there: the update check fails at once until Serve points it at a server.
         File.WriteAllText(Path.Combine(Dir, "update_url.txt"), "http://127.0.0.1:9/manifest.json");
     }
 
@@ -43,7 +44,7 @@ internal sealed class Portable : IDisposable
 
     public string[] Lines
     {
-        get { lock (Output) return Output.ToString().Split('\n'); }
+        get { lock (_output) return _output.ToString().Split('\n'); }
     }
 
     // The packages that stubs/make-packages.sh makes with this label, made once for all tests.
@@ -91,7 +92,7 @@ internal sealed class Portable : IDisposable
         ProcessStartInfo info = Info("mono", Path.Combine(Dir, "NDC.exe"));
         info.EnvironmentVariables["XDG_DATA_HOME"] = Data;
         Launcher = Process.Start(info);
-        Launcher.OutputDataReceived += (sender, e) => { lock (Output) Output.AppendLine(e.Data); };
+        Launcher.OutputDataReceived += (sender, e) => { lock (_output) _output.AppendLine(e.Data); };
         Launcher.BeginOutputReadLine();
     }
 

@@ -82,7 +82,7 @@ public class UpdateTests
             Assert.True(p.Launcher.WaitForExit(60000));
             p.Choose(false);
             Assert.Equal(launcher, File.ReadAllBytes(Path.Combine(p.Dir, "NDC.exe")));
-            Assert.Single(p.ServerLog.ToString().Split('\n').Where(line => line.Contains("GET /manifest.json")));
+            Assert.Single(p.ServerLog.ToString().Split('\n'), line => line.Contains("GET /manifest.json"));
         }
     }
 }
