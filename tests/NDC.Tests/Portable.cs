@@ -77,9 +77,9 @@ internal sealed class Portable : IDisposable
     }
 
     // Starts stubs/update-server.py on a free port and points update_url.txt at it.
-    public void Serve(string folder, params string[] options)
+    public void Serve(string folder)
     {
-        Process server = Process.Start(Info("python3", new[] { Path.Combine(Root, "stubs", "update-server.py"), folder }.Concat(options).ToArray()));
+        Process server = Process.Start(Info("python3", Path.Combine(Root, "stubs", "update-server.py"), folder));
         server.ErrorDataReceived += (sender, e) => { lock (ServerLog) ServerLog.AppendLine(e.Data); };
         server.BeginErrorReadLine();
         Task<string> url = server.StandardOutput.ReadLineAsync();
