@@ -106,8 +106,12 @@ internal static class OnlineUpdater
         try
         {
             string normalizedModule = (moduleName ?? "").Trim().ToLowerInvariant();
+            string fileName = normalizedModule == "bdc" ? "BDC_Module.pkg" : "NDC_Module.pkg";
+            string target = Path.Combine(portableDir, fileName);
             string manifestUrl = ReadManifestUrl(portableDir);
-            UpdateManifest manifest = DownloadManifest(manifestUrl);
+            UpdateManifest manifest;
+            try { manifest = DownloadManifest(manifestUrl); }
+            catch (WebException) { if (File.Exists(target)) return target; throw; }
             UpdateFile moduleFile = null;
             if (manifest != null && manifest.modules != null)
             {
@@ -118,9 +122,6 @@ internal static class OnlineUpdater
             {
                 throw new InvalidDataException("選択したツールの追加データが更新サーバーにありません。");
             }
-
-            string fileName = normalizedModule == "bdc" ? "BDC_Module.pkg" : "NDC_Module.pkg";
-            string target = Path.Combine(portableDir, fileName);
 
             if (NeedsUpdate(target, moduleFile))
             {

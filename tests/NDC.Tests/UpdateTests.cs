@@ -39,6 +39,14 @@ public class UpdateTests
             Assert.Contains("BDC_TOOL_MODE=bdc", p.Lines);
             Assert.Contains("BDC_RESOURCE_DIR=" + module, p.Lines);
             Assert.Contains("BDC_RESOURCE_DIR file: " + Path.Combine(module, "module.json"), p.Lines);
+
+            // With the server out of reach, the module already in the folder is used as it is.
+            File.WriteAllText(Path.Combine(p.Dir, "update_url.txt"), "http://127.0.0.1:9/manifest.json");
+            File.WriteAllText(Path.Combine(module, "kept.txt"), "");
+            p.Start();
+            p.Choose(true);
+            Assert.Equal(0, p.WaitExit());
+            Assert.Contains("BDC_RESOURCE_DIR file: " + Path.Combine(module, "kept.txt"), p.Lines);
         }
     }
 
