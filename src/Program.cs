@@ -51,20 +51,20 @@ internal static class Program
 
             string packageHash = GetSha256(package);
             string runtimeRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NDC", "runtime");
-            string version = Path.Combine(runtimeRoot, packageHash.Substring(0, 16));
-            string runtimeExe = Path.Combine(version, "NDC_Runtime.exe");
+            string versionDir = Path.Combine(runtimeRoot, packageHash.Substring(0, 16));
+            string runtimeExe = Path.Combine(versionDir, "NDC_Runtime.exe");
 
             if (!File.Exists(runtimeExe))
             {
                 Directory.CreateDirectory(runtimeRoot);
-                string staging = version + ".tmp-" + Process.GetCurrentProcess().Id;
+                string staging = versionDir + ".tmp-" + Process.GetCurrentProcess().Id;
                 if (Directory.Exists(staging)) Directory.Delete(staging, true);
                 Directory.CreateDirectory(staging);
                 ZipFile.ExtractToDirectory(package, staging);
                 if (!File.Exists(Path.Combine(staging, "NDC_Runtime.exe")))
                     throw new InvalidDataException("NDC_Data.pkg にNDC_Runtime.exeがありません。");
-                if (Directory.Exists(version)) Directory.Delete(version, true);
-                Directory.Move(staging, version);
+                if (Directory.Exists(versionDir)) Directory.Delete(versionDir, true);
+                Directory.Move(staging, versionDir);
             }
 
             ProcessStartInfo info = new ProcessStartInfo(runtimeExe);
